@@ -191,8 +191,8 @@ namespace FenviVel.NexusMigration
 
     sealed class UpgradeWindow : Form
     {
-        const string Download = "https://203.0.113.10/client/launcher/FenviVel-GSNexus-1.0.0.zip";
-        const string Expected = "a06bb167cf793dd6df194b2241330302f2dcd426e243456c46ad39d9a743346d";
+        static readonly string Download = Environment.GetEnvironmentVariable("LAUNCHER_DOWNLOAD_URL") ?? "https://203.0.113.10/client/launcher/FenviVel-GSNexus-1.0.0.zip";
+        static readonly string Expected = Environment.GetEnvironmentVariable("LAUNCHER_DOWNLOAD_SHA256") ?? "a06bb167cf793dd6df194b2241330302f2dcd426e243456c46ad39d9a743346d";
         readonly Label status = new Label(), folder = new Label();
         readonly ProgressBar bar = new ProgressBar();
         readonly Button install = new Button(), choose = new Button();
