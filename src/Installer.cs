@@ -96,8 +96,8 @@ namespace FenviVel.NexusMigration
             string[] files = Directory.GetFiles(staging, "*", SearchOption.AllDirectories);
             // Paths become relative to staging by dropping the staging prefix and its separator.
             for (int i = 0; i < files.Length; i++) files[i] = files[i].Substring(staging.Length + 1);
-            // Every root file must be in the package, so the later lookup of
-            // existed["CRO-GProtection.exe"] always finds a key.
+            // Every root file must be in the package, so the package always brings its own
+            // CRO-GProtection.exe.
             foreach (string required in RootFiles) if (!File.Exists(Path.Combine(staging, required))) throw new IOException("Incomplete launcher package.");
             var config = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(File.ReadAllText(Path.Combine(staging, "config.json")));
             // config.json must name CRO-GProtection.exe as gameExe. A package that points
@@ -174,7 +174,7 @@ namespace FenviVel.NexusMigration
             // folder name, relative to the game root.
             File.WriteAllText(Path.Combine(root, "cro-nexus-migration.json"), new JavaScriptSerializer().Serialize(new {
                 packageVersion = "1.0.0", completedAt = DateTime.UtcNow.ToString("o"),
-                protectedVersion = version, backup = Path.GetFileName(backup), grf261FilesReplaced = existed["CRO-GProtection.exe"]
+                protectedVersion = version, backup = Path.GetFileName(backup), grf261FilesReplaced = replaced.Contains("CRO-GProtection.exe")
             }));
         }
     }

@@ -58,6 +58,7 @@ namespace FenviVel.NexusMigration.Tests
             string summary = Read("cro-nexus-migration.json");
             Assert.Contains("\"protectedVersion\":42", summary);
             Assert.Contains("\"backup\":\"" + Path.GetFileName(Backup()) + "\"", summary);
+            Assert.Contains("\"grf261FilesReplaced\":false", summary);
         }
 
         [Theory]
