@@ -123,9 +123,9 @@ namespace FenviVel.NexusMigration
             }
 
             var existed = new Dictionary<string, bool>(); var replaced = new List<string>();
-            foreach (string file in files)
+            foreach (string relative in files)
             {
-                string relative = file; string target = Path.Combine(root, relative);
+                string target = Path.Combine(root, relative);
                 // Which files existed is recorded before anything changes. Rollback relies on this
                 // to choose between restoring and deleting.
                 existed[relative] = File.Exists(target);
