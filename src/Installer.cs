@@ -29,11 +29,11 @@ namespace FenviVel.NexusMigration
             string old = Path.Combine(root, "FenviVel-Patcher.dat");
             if (File.Exists(old))
             {
-                var p = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(File.ReadAllText(old));
+                var progress = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(File.ReadAllText(old));
                 object last;
                 // An unreadable or negative old progress value stops the install before the backup
                 // or any game file is touched.
-                if (p == null || !p.TryGetValue("last_patch_index", out last) || !int.TryParse(Convert.ToString(last), out parsed) || parsed < 0)
+                if (progress == null || !progress.TryGetValue("last_patch_index", out last) || !int.TryParse(Convert.ToString(last), out parsed) || parsed < 0)
                     throw new IOException("The old patch progress could not be read. No game files were changed.");
                 // The higher of the two progress sources wins. For example, version.ini saying 40
                 // and the .dat saying 42 gives 42.
