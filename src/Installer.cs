@@ -191,8 +191,8 @@ namespace FenviVel.NexusMigration
 
     sealed class UpgradeWindow : Form
     {
-        static readonly string Download = Environment.GetEnvironmentVariable("LAUNCHER_DOWNLOAD_URL") ?? "https://203.0.113.10/client/launcher/FenviVel-GSNexus-1.0.0.zip";
-        static readonly string Expected = Environment.GetEnvironmentVariable("LAUNCHER_DOWNLOAD_SHA256") ?? "a06bb167cf793dd6df194b2241330302f2dcd426e243456c46ad39d9a743346d";
+        static readonly string DownloadUrl = Environment.GetEnvironmentVariable("LAUNCHER_DOWNLOAD_URL") ?? "https://203.0.113.10/client/launcher/FenviVel-GSNexus-1.0.0.zip";
+        static readonly string ExpectedHash = Environment.GetEnvironmentVariable("LAUNCHER_DOWNLOAD_SHA256") ?? "a06bb167cf793dd6df194b2241330302f2dcd426e243456c46ad39d9a743346d";
         readonly Label status = new Label(), folder = new Label();
         readonly ProgressBar bar = new ProgressBar();
         readonly Button install = new Button(), choose = new Button();
@@ -240,12 +240,12 @@ namespace FenviVel.NexusMigration
                 using (var client = new WebClient())
                 {
                     client.DownloadProgressChanged += (s, e) => { bar.Value = e.ProgressPercentage; status.Text = "Downloading new launcher: " + e.ProgressPercentage + "%"; };
-                    await client.DownloadFileTaskAsync(new Uri(Download), temp);
+                    await client.DownloadFileTaskAsync(new Uri(DownloadUrl), temp);
                 }
                 status.Text = "Verifying download and migrating patch progress…";
                 // The install runs off the UI thread. Exceptions from it come back here through
                 // the await.
-                await Task.Run(() => InstallCore.Install(root, temp, Expected, true));
+                await Task.Run(() => InstallCore.Install(root, temp, ExpectedHash, true));
                 status.Text = "Update complete. Opening your new launcher…"; bar.Value = 100;
                 var start = new ProcessStartInfo(Path.Combine(root, "FenviVel-Patcher.exe")) { WorkingDirectory = root, UseShellExecute = true };
                 // busy is cleared first, otherwise the FormClosing handler would cancel this
